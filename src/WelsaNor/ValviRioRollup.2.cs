@@ -6,11 +6,8 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml.Serialization;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebPartPages;
 
 using System.Web.UI.HtmlControls;
-using Microsoft.SharePoint.Taxonomy;
 using System.Collections;
 
 
@@ -23,7 +20,7 @@ namespace WelsaNor
      // handles HTML truncation for rollup
 
      if (trace)
-      dmp = dmp + "<li>truncating to " + limit; // debug
+      debugOutput = debugOutput + "<li>truncating to " + limit; // debug
 
      // clean the input
      input = input.Replace("\t", " ");
@@ -129,7 +126,7 @@ namespace WelsaNor
      }
 
      if (trace)
-      dmp = dmp + "<li>truncated:" + loop;
+      debugOutput = debugOutput + "<li>truncated:" + loop;
 
      // add the more marker
      ret = ret + "[[more]]";

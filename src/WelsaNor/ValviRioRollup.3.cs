@@ -8,10 +8,7 @@ using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebPartPages;
 using System.Web.UI.HtmlControls;
-using Microsoft.SharePoint.Client;
 
 namespace WelsaNor
 {

@@ -983,7 +983,7 @@ namespace WelsaNor
                                                 }
                                             }
                                         }
-                                        else if (renderOptions.layout == Layouts.Summary || renderOptions.layout == Layouts.featured)
+                                        else if (renderOptions.layout == Layouts.indented || renderOptions.layout == Layouts.featured)
                                         {
                                             prependDetailsURL += "<td class=AENRpicture rowspan=2 valign=top style='width:" + queryData.thumbnailHeight + "px'>";
                                             if (!string.IsNullOrEmpty(thisUser2.pictureURL))
@@ -1490,7 +1490,7 @@ namespace WelsaNor
                                     renderOptions.reason = 54;
                                     if (!renderOptions.customItemContainer)
                                     {
-                                        if (renderOptions.layout == Layouts.Summary || renderOptions.layout == Layouts.embedded || renderOptions.layout == Layouts.Grid || renderOptions.layout == ValviRioRollup.Layouts.featured)
+                                        if (renderOptions.layout == Layouts.indented || renderOptions.layout == Layouts.embedded || renderOptions.layout == Layouts.Grid || renderOptions.layout == ValviRioRollup.Layouts.featured)
                                             prependDetailsURL += "</table>";
                                     }
                                     if (queryData.rssFeed) queryData.rss += "</item>" + System.Environment.NewLine;

@@ -5,8 +5,6 @@ using System.IO;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebPartPages;
 using Microsoft.Win32;
 
 using System.Xml.Serialization;

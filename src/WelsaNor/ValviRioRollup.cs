@@ -16,12 +16,12 @@ namespace WelsaNor
 {
     public partial class ValviRioRollup : WebPart
     {
-        protected Pictures _ShowPictures = Pictures.User;
+        protected Pictures _ShowPictures = Pictures.Author;
         protected bool _ShowAttachments = false;
         protected bool _ShowListName = false;
         protected bool _ShowSiteName = false;
         protected bool _Tabs = false;
-        protected Layouts _Layout = Layouts.Basic;
+        protected Layouts _Layout = Layouts.linear;
         protected int _CacheDuration = 0;
         protected DateTime _InstallDate = System.DateTime.MinValue;
 
@@ -410,6 +410,7 @@ namespace WelsaNor
             {
                 HttpContext.Current.Cache.Remove(htmlCacheKey);
                 htmlCacheActive = false;
+                ChildControlsCreated = false; // build the part again, now past the cache
                 if (trace) debugOutput += "<li>Cache flushed";
 
             }
@@ -489,6 +490,15 @@ namespace WelsaNor
                 }
             }
             htmlCacheKey = "AENRhtml" + this.ID;
+            if (hasRefreshButton)
+            {
+                refreshButton = new Button();
+                refreshButton.ID = "AENRrefresh";
+                refreshButton.Text = "Refresh";
+                refreshButton.CausesValidation = false;
+                refreshButton.Click += new EventHandler(this.RefreshWebpart_Click);
+                this.Controls.Add(refreshButton);
+            }
 
             //use the full HTML from cache if any, unless AErefresh is requested
             if (HttpContext.Current.Cache[htmlCacheKey] != null && htmlCacheDuration > 0 && HttpContext.Current.Request.QueryString["aecache"] != "0")
@@ -587,6 +597,14 @@ namespace WelsaNor
             }
             #endregion
 
+            if (!string.IsNullOrEmpty(_SortBy))
+            {
+                sortMenu = new DropDownList();
+                sortMenu.ID = "AENRsort";
+                sortMenu.AutoPostBack = true;
+                foreach (string name in _SortBy.Split(';')) sortMenu.Items.Add(name.Trim());
+                this.Controls.Add(sortMenu);
+            }
             #region Paging Controls
             pageSize = _PageSize;
             if (isTile && HttpContext.Current.Request.QueryString["pagesize"] != null) pageSize = int.Parse(HttpContext.Current.Request.QueryString["pagesize"]);
