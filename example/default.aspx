@@ -42,6 +42,7 @@
 
     protected void Page_Load(object sender, EventArgs e)
     {
+        form.Action = Request.RawUrl; // post back to the page's own URL, in the subsite too
         rollup.SetConnectionInterface(new TextBoxField(filter));
     }
 </script>

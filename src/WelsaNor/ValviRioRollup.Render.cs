@@ -9,6 +9,9 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 
+// the author picture where there is none, on SharePoint 2010
+[assembly: WebResource("WelsaNor.avatar.gif", "image/gif")]
+
 namespace WelsaNor
 {
     public partial class ValviRioRollup : WebPart
@@ -121,9 +124,11 @@ namespace WelsaNor
                 sortMenu.RenderControl(writer);
                 writer.Write("</div>");
             }
-            if (_Layout == Layouts.Grid) writer.Write("<table class=AENRgrid width=100% cellpadding=0 cellspacing=0>");
+            // the rows of these layouts are table rows
+            bool rows = (_Layout == Layouts.Grid || _Layout == Layouts.single);
+            if (rows) writer.Write("<table class=AENR" + _Layout + " width=100% cellpadding=0 cellspacing=0>");
             writer.Write(errorLog);
-            if (_Layout == Layouts.Grid) writer.Write("</table>");
+            if (rows) writer.Write("</table>");
             if (_Layout == Layouts.Cards) writer.Write("<div style='clear:both'></div>");
             if (paging)
             {

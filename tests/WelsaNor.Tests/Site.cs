@@ -74,11 +74,29 @@ namespace WelsaNor.Tests
             return output.ToString();
         }
 
+        /// <summary>A request of an app-relative path, GET or, with a body, a form's POST.</summary>
         class Request : SimpleWorkerRequest
         {
+            readonly string path, query;
             readonly byte[] body;
 
-            public Request(string page, string query, TextWriter output, byte[] body) : base(page, query, output) { this.body = body; }
+            public Request(string path, string query, TextWriter output, byte[] body) : base(path, query, output)
+            {
+                this.path = "/" + path;
+                this.query = query;
+                this.body = body;
+            }
+
+            // the base takes the path after a page's first '/' for path info: the whole path is the page
+            public override string GetUriPath() { return path; }
+
+            public override string GetFilePath() { return path; }
+
+            public override string GetPathInfo() { return ""; }
+
+            public override string GetRawUrl() { return query == "" ? path : path + "?" + query; }
+
+            public override string GetFilePathTranslated() { return Path.Combine(HttpRuntime.AppDomainAppPath, path.Substring(1)); }
 
             public override string GetHttpVerbName() { return body == null ? "GET" : "POST"; }
 
@@ -90,6 +108,12 @@ namespace WelsaNor.Tests
             }
 
             public override byte[] GetPreloadedEntityBody() { return body; }
+
+            public override void SendResponseFromFile(string filename, long offset, long length)
+            {
+                byte[] file = File.ReadAllBytes(filename);
+                SendResponseFromMemory(file, file.Length);
+            }
 
             public override bool IsEntireEntityBodyIsPreloaded() { return true; }
         }
