@@ -144,13 +144,11 @@ namespace Microsoft.SharePoint
     {
         internal SPUser(UserData data)
         {
-            ID = data.ID;
             Name = data.Name;
             LoginName = data.Login;
             Email = data.Email;
         }
 
-        public int ID { get; private set; }
         public string Name { get; private set; }
         public string LoginName { get; private set; }
         public string Email { get; private set; }

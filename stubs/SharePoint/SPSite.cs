@@ -32,7 +32,6 @@ namespace Microsoft.SharePoint
 
         public string Protocol { get; private set; }
         public string HostName { get; private set; }
-        public string Url { get { return Protocol + "//" + HostName + (Data.Url == "/" ? "" : Data.Url); } }
 
         /// <summary>The deepest web of the site collection that the URL of this site names.</summary>
         public SPWeb OpenWeb()
@@ -64,11 +63,9 @@ namespace Microsoft.SharePoint
         }
 
         public SPSite Site { get; private set; }
-        public Guid ID { get { return Data.ID; } }
         public string Title { get { return Data.Title; } }
         public string SiteLogoUrl { get { return Data.Logo; } }
         public uint Language { get { return Data.Language; } }
-        public string ServerRelativeUrl { get { return Data.Url; } }
         public string Url { get { return Site.Protocol + "//" + Site.HostName + (Data.Url == "/" ? "" : Data.Url); } }
         public SPListCollection Lists { get { return new SPListCollection(this); } }
         public SPRegionalSettings RegionalSettings { get { return new SPRegionalSettings(); } }

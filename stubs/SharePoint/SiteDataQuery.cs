@@ -1,6 +1,6 @@
 // Stand-in for SharePoint's cross-site query, SPWeb.GetSiteData (assembly Microsoft.SharePoint, which
-// cannot be had here): it selects the webs and lists, evaluates the CAML Where, orders and limits the
-// items of the farm content of Farm.cs, and returns them as SharePoint does, one row per item.
+// cannot be had here): it selects the webs and lists, evaluates the CAML Where and orders the items of
+// the farm content of Farm.cs, and returns them as SharePoint does, one row per item.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -15,7 +15,6 @@ namespace Microsoft.SharePoint
         public string ViewFields { get; set; }
         public string Webs { get; set; }
         public string Query { get; set; }
-        public uint RowLimit { get; set; }
     }
 
     internal static class SiteDataQuery
@@ -72,7 +71,6 @@ namespace Microsoft.SharePoint
 
             foreach (int i in order)
             {
-                if (query.RowLimit > 0 && table.Rows.Count >= query.RowLimit) break;
                 DataRow row = table.NewRow();
                 row["ListId"] = lists[i].ID.ToString("B").ToUpper();
                 row["WebId"] = lists[i].Web.ID.ToString("B").ToUpper();
@@ -116,8 +114,6 @@ namespace Microsoft.SharePoint
             int c;
             if (type == "DateTime")
                 c = DateTime.Parse(actual, CultureInfo.InvariantCulture).CompareTo(DateTime.Parse(expected, CultureInfo.InvariantCulture));
-            else if (type == "Number" || type == "Integer" || type == "Counter")
-                c = double.Parse(actual, CultureInfo.InvariantCulture).CompareTo(double.Parse(expected, CultureInfo.InvariantCulture));
             else
                 c = string.Compare(actual, expected, StringComparison.OrdinalIgnoreCase);
 
