@@ -4,7 +4,8 @@
 <%@ Register TagPrefix="WelsaNor" Namespace="WelsaNor" Assembly="WelsaNor" %>
 <script runat="server">
     // The host's duties that SharePoint's page does for the part: the web part manager, in edit mode
-    // (?DisplayMode=Edit) with the part's tool pane, and a connection from a field provider.
+    // (?DisplayMode=Edit) with the part's tool pane or in design mode (?DisplayMode=Design), and a
+    // connection from a field provider.
 
     /// <summary>A field provider handing on the value of a text box, as a connected web part does.</summary>
     class TextBoxField : IWebPartField
@@ -20,19 +21,23 @@
 
     protected void Page_Init(object sender, EventArgs e)
     {
-        if (Request.QueryString["DisplayMode"] != "Edit") return;
+        string mode = Request.QueryString["DisplayMode"];
+        if (mode != "Edit" && mode != "Design") return;
         WebPartManager manager = new WebPartManager();
-        manager.DisplayMode = WebPartManager.EditDisplayMode;
+        manager.DisplayMode = (mode == "Edit") ? WebPartManager.EditDisplayMode : WebPartManager.DesignDisplayMode;
         webPartPage.Controls.Add(manager);
         // the install date that SharePoint's personalization holds for the part (Mono cannot set a
         // DateTime from the markup)
         rollup.InstallDate = new DateTime(2026, 1, 5);
-        editors = rollup.CreateEditorParts();
+        if (mode == "Edit") editors = rollup.CreateEditorParts();
     }
 
     EditorPartCollection editors;
 
-    /// <summary>The tool pane: the part's editor parts, rendered as SharePoint's tool pane does in edit mode.</summary>
+    /// <summary>
+    /// The tool pane: the part's editor parts, rendered as SharePoint's tool pane does in edit mode (in
+    /// the control tree an editor part needs an EditorZone, which Mono's System.Web lacks).
+    /// </summary>
     string ToolPane()
     {
         System.IO.StringWriter html = new System.IO.StringWriter();

@@ -15,10 +15,11 @@ namespace WelsaNor.Tests
         }
 
         [Fact]
-        public void StartsAtTheFirstPageInEditMode()
+        public void StartsAtTheFirstPageInEditOrDesignMode()
         {
             Assert.Contains(" 2 / 2 ", Site.Current.Get("default.aspx?AENRpage=1"));
             Assert.Contains(" 1 / 2 ", Site.Current.Get("default.aspx?AENRpage=1&DisplayMode=Edit"));
+            Assert.Contains(" 1 / 2 ", Site.Current.Get("default.aspx?AENRpage=1&DisplayMode=Design"));
         }
 
         [Fact]
