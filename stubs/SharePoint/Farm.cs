@@ -118,6 +118,18 @@ namespace Microsoft.SharePoint
             return date.ToString(DateFormat, CultureInfo.InvariantCulture);
         }
 
+        /// <summary>True when the server-relative path is the URL or lies below it.</summary>
+        public static bool Within(string path, string url)
+        {
+            return url == "/" || path == url || path.StartsWith(url + "/");
+        }
+
+        /// <summary>The user whose login is the current user's, if any.</summary>
+        public UserData CurrentUser
+        {
+            get { return Users.Find(u => u.Login == CurrentLogin); }
+        }
+
         public UserData User(int id)
         {
             UserData user = Users.Find(u => u.ID == id);
@@ -152,12 +164,6 @@ namespace Microsoft.SharePoint
         public uint Language;
         public SiteData Site;
         public List<ListData> Lists = new List<ListData>();
-
-        /// <summary>True when this web is the web at url or one below it.</summary>
-        public bool IsWithin(string url)
-        {
-            return url == "/" || Url == url || Url.StartsWith(url + "/");
-        }
     }
 
     internal class ListData

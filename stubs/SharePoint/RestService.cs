@@ -23,7 +23,7 @@ namespace Microsoft.SharePoint
             ListData list = Content.Farm.List(new Guid(Argument(request, "@a1")));
             int itemId = int.Parse(Argument(request, "@a2"));
             ItemData item = list == null ? null : list.Items.Find(i => i.ID == itemId);
-            UserData user = Content.Farm.Users.Find(u => u.Login == Content.Farm.CurrentLogin);
+            UserData user = Content.Farm.CurrentUser;
             if (item == null || user == null)
             {
                 context.Response.StatusCode = item == null ? 404 : 401;

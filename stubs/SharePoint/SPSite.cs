@@ -21,13 +21,8 @@ namespace Microsoft.SharePoint
             HostName = uri.Authority;
             path = uri.AbsolutePath;
             foreach (SiteData site in Content.Farm.Sites)
-                if (IsPrefix(site.Url, path) && (Data == null || site.Url.Length > Data.Url.Length)) Data = site;
+                if (Content.Within(path, site.Url) && (Data == null || site.Url.Length > Data.Url.Length)) Data = site;
             if (Data == null) throw new System.IO.FileNotFoundException("The site " + requestUrl + " could not be found.");
-        }
-
-        static bool IsPrefix(string url, string path)
-        {
-            return url == "/" || path == url || path.StartsWith(url + "/");
         }
 
         public string Protocol { get; private set; }
@@ -38,7 +33,7 @@ namespace Microsoft.SharePoint
         {
             WebData found = null;
             foreach (WebData web in Data.Webs)
-                if (IsPrefix(web.Url, path) && (found == null || web.Url.Length > found.Url.Length)) found = web;
+                if (Content.Within(path, web.Url) && (found == null || web.Url.Length > found.Url.Length)) found = web;
             return new SPWeb(this, found);
         }
 
@@ -76,7 +71,7 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                UserData user = Content.Farm.Users.Find(u => u.Login == Content.Farm.CurrentLogin);
+                UserData user = Content.Farm.CurrentUser;
                 return user == null ? null : new SPUser(user);
             }
         }

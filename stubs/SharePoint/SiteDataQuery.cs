@@ -36,7 +36,7 @@ namespace Microsoft.SharePoint
             List<ListData> lists = new List<ListData>();
             foreach (WebData w in web.Site.Data.Webs)
             {
-                bool inScope = scope == "SiteCollection" || w == web.Data || (scope == "Recursive" && w.IsWithin(web.Data.Url));
+                bool inScope = scope == "SiteCollection" || w == web.Data || (scope == "Recursive" && Content.Within(w.Url, web.Data.Url));
                 if (!inScope) continue;
                 foreach (ListData list in w.Lists)
                 {
