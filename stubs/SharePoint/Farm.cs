@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Web.Hosting;
 using System.Xml;
 
@@ -110,11 +111,11 @@ namespace Microsoft.SharePoint
         /// </summary>
         static string ResolveDate(string value)
         {
-            if (!value.StartsWith("today")) return value;
-            string[] parts = value.Split(' ');
+            Match m = Regex.Match(value, @"^today([+-][0-9]+)?( [0-9]{1,2}:[0-9]{2})?$");
+            if (!m.Success) return value;
             DateTime date = DateTime.Today;
-            if (parts[0].Length > 5) date = date.AddDays(int.Parse(parts[0].Substring(5), CultureInfo.InvariantCulture));
-            if (parts.Length > 1) date = date.Add(TimeSpan.Parse(parts[1], CultureInfo.InvariantCulture));
+            if (m.Groups[1].Success) date = date.AddDays(int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture));
+            if (m.Groups[2].Success) date = date.Add(TimeSpan.Parse(m.Groups[2].Value.Trim(), CultureInfo.InvariantCulture));
             return date.ToString(DateFormat, CultureInfo.InvariantCulture);
         }
 
