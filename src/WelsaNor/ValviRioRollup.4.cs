@@ -1490,7 +1490,7 @@ namespace WelsaNor
                                     renderOptions.reason = 54;
                                     if (!renderOptions.customItemContainer)
                                     {
-                                        if (renderOptions.layout == Layouts.indented || renderOptions.layout == Layouts.embedded || renderOptions.layout == Layouts.Grid || renderOptions.layout == ValviRioRollup.Layouts.featured)
+                                        if (renderOptions.layout != Layouts.single && (!renderOptions.nikEnabled || queryData.count == 0))
                                             prependDetailsURL += "</table>";
                                     }
                                     if (queryData.rssFeed) queryData.rss += "</item>" + System.Environment.NewLine;

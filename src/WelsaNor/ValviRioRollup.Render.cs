@@ -60,47 +60,101 @@ namespace WelsaNor
             string[] extraFormat = new string[extraColumns.Length];
             for (int i = 0; i < extraFormat.Length; i++) extraFormat[i] = "";
 
-            RenderOptions renderOptions = new RenderOptions
-            {
-                TabNames = new ArrayList(), nbrNewsItems = _NbrItems, nbrItemsPerList = _NbrItemsPerList,
-                dateFormat = "d", showTimeDelta = _ShowTimeDelta, datePrefix = "", detailView = "",
-                templateID = "104", bodyField = "Body", linkTarget = "", layoutTemplate = "",
-                titleStyle = "", bodyStyle = "", pictureStyle = "", footerStyle = "", detailPopupTitle = "",
-                auditColumn = "", clickColumn = "", nbrColumns = 3,
-                showLikes = (SPVersion >= 15 && _Options.Contains("showlikes=1")),
-                openLinkInDialog = _DetailViewPopup, dtSortBy = dtSortBy, featuredImageStyle = "",
-                hasTabs = _Tabs, expires = "Expires", detailPopSPFx = (isSPFx && _DetailViewPopup),
-                layout = _Layout, Owner = this, writer = writer
-            };
+            RenderOptions renderOptions = new RenderOptions();
+            renderOptions.TabNames = new ArrayList();
+            renderOptions.nbrNewsItems = _NbrItems;
+            renderOptions.nbrItemsPerList = _NbrItemsPerList;
+            renderOptions.dateFormat = "d";
+            renderOptions.showTimeDelta = _ShowTimeDelta;
+            renderOptions.datePrefix = "";
+            renderOptions.detailView = "";
+            renderOptions.templateID = "104";
+            renderOptions.bodyField = "Body";
+            renderOptions.linkTarget = "";
+            renderOptions.layoutTemplate = "";
+            renderOptions.titleStyle = "";
+            renderOptions.bodyStyle = "";
+            renderOptions.pictureStyle = "";
+            renderOptions.footerStyle = "";
+            renderOptions.detailPopupTitle = "";
+            renderOptions.auditColumn = "";
+            renderOptions.clickColumn = "";
+            renderOptions.nbrColumns = 3;
+            renderOptions.showLikes = (SPVersion >= 15 && _Options.Contains("showlikes=1"));
+            renderOptions.openLinkInDialog = _DetailViewPopup;
+            renderOptions.dtSortBy = dtSortBy;
+            renderOptions.featuredImageStyle = "";
+            renderOptions.hasTabs = _Tabs;
+            renderOptions.expires = "Expires";
+            renderOptions.detailPopSPFx = (isSPFx && _DetailViewPopup);
+            renderOptions.layout = _Layout;
+            // the card template takes [rowClass] and [hidden] itself
+            renderOptions.customItemContainer = (_Layout == Layouts.Cards);
+            renderOptions.Owner = this;
+            renderOptions.writer = writer;
             string[] siteCollections = string.IsNullOrEmpty(_SiteName) ? new string[] { "current" } : _SiteName.Split(';');
-            RollupQueryData queryData = new RollupQueryData
-            {
-                newFlagDays = 2, webLCID = SPContext.Current.Web.Language.ToString(),
-                multipleSiteCollections = (siteCollections.Length > 1), query = BuildQuery(extraColumns),
-                titleField = "Title", Author = "Author", moreText = _MoreText, catName = "Category",
-                extraColumn = _ExtraColumn, extraColumns = extraColumns, extraFormat = extraFormat,
-                extraColumnOne = extraColumns[0], showPictures = _ShowPictures, showAttachments = _ShowAttachments,
-                sourceUrl = true, dataColumns = new ArrayList(), propertyFilter = _PropertyFilter,
-                hasIncludes = !string.IsNullOrEmpty(_IncludeLists), includes = _IncludeLists.Split(';'),
-                sortBy = sortBy, showDateField = "Created", itemStyle = _ItemStyle, rowStyle = "",
-                wpTitle = Title, pageUrl = Page.Request.Url.ToString(), Blogs = new ArrayList(), rss = "",
-                thumbnailHeight = _ThumbnailHeight, more = _More, showSiteName = _ShowSiteName,
-                showListName = _ShowListName, showAuthor = _ShowAuthor, cardWidth = 220, cardHeight = 300,
-                newItemURL = "", userAccount = "", rows = new ArrayList(), rowDates = new string[999],
-                columnWidth = 100 / 3, currentGroup = "", detailViewPopup = _DetailViewPopup,
-                firstCategory = "", currentGroupName = "", showDate = _ShowDate
-            };
+            RollupQueryData queryData = new RollupQueryData();
+            queryData.newFlagDays = 2;
+            queryData.webLCID = SPContext.Current.Web.Language.ToString();
+            queryData.multipleSiteCollections = (siteCollections.Length > 1);
+            queryData.query = BuildQuery(extraColumns);
+            queryData.titleField = "Title";
+            queryData.Author = "Author";
+            queryData.moreText = _MoreText;
+            queryData.catName = "Category";
+            queryData.extraColumn = _ExtraColumn;
+            queryData.extraColumns = extraColumns;
+            queryData.extraFormat = extraFormat;
+            queryData.extraColumnOne = extraColumns[0];
+            queryData.showPictures = _ShowPictures;
+            queryData.showAttachments = _ShowAttachments;
+            queryData.sourceUrl = true;
+            queryData.dataColumns = new ArrayList();
+            queryData.propertyFilter = _PropertyFilter;
+            queryData.hasIncludes = !string.IsNullOrEmpty(_IncludeLists);
+            queryData.includes = _IncludeLists.Split(';');
+            queryData.sortBy = sortBy;
+            queryData.showDateField = "Created";
+            queryData.itemStyle = _ItemStyle;
+            queryData.rowStyle = "";
+            queryData.wpTitle = Title;
+            queryData.pageUrl = Page.Request.Url.ToString();
+            queryData.Blogs = new ArrayList();
+            queryData.rss = "";
+            queryData.thumbnailHeight = _ThumbnailHeight;
+            queryData.more = _More;
+            queryData.showSiteName = _ShowSiteName;
+            queryData.showListName = _ShowListName;
+            queryData.showAuthor = _ShowAuthor;
+            queryData.cardWidth = 220;
+            queryData.cardHeight = 300;
+            queryData.newItemURL = "";
+            queryData.userAccount = "";
+            queryData.rows = new ArrayList();
+            queryData.rowDates = new string[999];
+            queryData.columnWidth = 100 / 3;
+            queryData.currentGroup = "";
+            queryData.detailViewPopup = _DetailViewPopup;
+            queryData.firstCategory = "";
+            queryData.currentGroupName = "";
+            queryData.showDate = _ShowDate;
 
             foreach (string siteCollection in siteCollections)
             {
-                RollupContext context = new RollupContext { queryData = queryData, renderOptions = renderOptions, siteCollection = siteCollection.Trim() };
+                RollupContext context = new RollupContext();
+                context.queryData = queryData;
+                context.renderOptions = renderOptions;
+                context.siteCollection = siteCollection.Trim();
                 try { context.BuildRollup(); }
                 catch (Exception ex) { errorLog += "<br>Rollup Error (" + renderOptions.reason + "): " + HttpUtility.HtmlEncode(ex.Message); }
             }
             if (queryData.multipleSiteCollections)
             {
                 // newest first across the site collections: the dates lead each "date|row" entry
-                string[] dates = Array.FindAll(queryData.rowDates, d => d != null);
+                ArrayList found = new ArrayList();
+                foreach (string d in queryData.rowDates)
+                    if (d != null) found.Add(d);
+                string[] dates = (string[])found.ToArray(typeof(string));
                 Array.Sort(dates);
                 Array.Reverse(dates);
                 for (int i = 0; i < dates.Length && i < _NbrItems; i++)
