@@ -150,14 +150,11 @@ namespace WelsaNor
             }
             if (queryData.multipleSiteCollections)
             {
-                // newest first across the site collections: the dates lead each "date|row" entry
-                ArrayList found = new ArrayList();
-                foreach (string d in queryData.rowDates)
-                    if (d != null) found.Add(d);
-                string[] dates = (string[])found.ToArray(typeof(string));
+                // newest first across the site collections: the dates lead each "date|row" entry, the empty entries sort last
+                string[] dates = queryData.rowDates;
                 Array.Sort(dates);
                 Array.Reverse(dates);
-                for (int i = 0; i < dates.Length && i < _NbrItems; i++)
+                for (int i = 0; i < dates.Length && dates[i] != null && i < _NbrItems; i++)
                     errorLog += queryData.rows[int.Parse(dates[i].Substring(dates[i].IndexOf('|') + 1))];
             }
 
