@@ -117,9 +117,9 @@ namespace WelsaNor
         if (last != -1)
          stack.RemoveRange(last, stack.Count-last);
        }
-       else
+       else if (Array.IndexOf(new string[] { "area", "base", "br", "col", "embed", "hr", "img", "input", "link", "meta", "param", "source", "track", "wbr" }, thistag.ToLower()) == -1)
        {
-        // it's the beginning, add it
+        // it's the beginning of an element with an end tag, add it
         stack.Add(thistag);
        }
       }

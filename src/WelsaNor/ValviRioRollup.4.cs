@@ -29,6 +29,7 @@ namespace WelsaNor
                 else queryData.mySite = SPContext.Current.Site;
                 DataTable listData;
                 DataView dataView = null;
+                using (siteCollection != "current" ? queryData.mySite : null)
                 using (SPWeb rootWeb = queryData.mySite.OpenWeb())
                 {
                     renderOptions.reason = 10;
@@ -47,15 +48,15 @@ namespace WelsaNor
                             if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "OK";
                             if (renderOptions.Owner._CacheDuration > 0)
                             {
-                                System.Web.HttpContext.Current.Cache.Insert(cacheKey, listData, null, DateTime.Now.AddMinutes(renderOptions.Owner._CacheDuration), System.TimeSpan.Zero);
+                                System.Web.HttpContext.Current.Cache.Insert(cacheKey, listData.Copy(), null, DateTime.Now.AddMinutes(renderOptions.Owner._CacheDuration), System.TimeSpan.Zero);
                                 if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>Data added to cache..";
                             }
                         }
                         else
                         {
                             if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>fetching Data from cache  using " + cacheKey;
-                            // if there is already cached data for this query instance, then retrieve the DataView from the cache
-                            listData = (System.Data.DataTable)System.Web.HttpContext.Current.Cache[cacheKey];
+                            // if there is already cached data for this query instance, then retrieve a copy of it from the cache (each request adds its own columns)
+                            listData = ((System.Data.DataTable)System.Web.HttpContext.Current.Cache[cacheKey]).Copy();
                         }
                         if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<br>Nbr. of rows=" + listData.Rows.Count;
                         renderOptions.reason = 11;
@@ -530,7 +531,7 @@ namespace WelsaNor
                                     }
                                     renderOptions.reason = 21;
                                     if (queryData.rssFeed) queryData.rss += "<item>" + System.Environment.NewLine;
-                                    string itemTitle = row[queryData.titleField].ToString();
+                                    string itemTitle = HttpUtility.HtmlEncode(row[queryData.titleField].ToString());
                                     if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<br>Title=" + itemTitle;
                                     if (itemTitle.EndsWith(".aspx")) itemTitle = itemTitle.Replace(".aspx", "");
                                     if (queryData.rssFeed) queryData.rss += "<title>" + itemTitle + "</title>" + System.Environment.NewLine;
@@ -1373,13 +1374,14 @@ namespace WelsaNor
                                             if (!string.IsNullOrEmpty(thisUser2.pictureURL))
                                             {
                                                 string tempScript = "";
+                                                string tempStyle = renderOptions.pictureStyle;
                                                 if (renderOptions.linkImage)
                                                 {
-                                                    renderOptions.pictureStyle += ";cursor:pointer";
+                                                    tempStyle += ";cursor:pointer";
                                                     tempScript = linkScript;
                                                 }
                                                 prependDetailsURL += "<div style='float:left;padding-right:10px'>";
-                                                prependDetailsURL += "<img " + tempScript + " style='" + renderOptions.pictureStyle + "' width="
+                                                prependDetailsURL += "<img " + tempScript + " style='" + tempStyle + "' width="
                                                     + queryData.thumbnailHeight + " src='" + thisUser2.pictureURL.Replace("'", "%27") + "'>";
                                                 prependDetailsURL += "</div>";
                                             }
@@ -1528,7 +1530,6 @@ namespace WelsaNor
                         }
                     }
                 }
-                if (siteCollection != "current") queryData.mySite.Dispose();
             }
         }
     }

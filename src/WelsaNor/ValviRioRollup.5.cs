@@ -38,20 +38,19 @@ namespace WelsaNor
 				{
 					// Opens its own SPSite and SPWeb from the URL so the lookup runs under
 					// whatever identity calls this method.
-					SPSite thisSite = new SPSite(siteUrl);
-					SPWeb site = thisSite.OpenWeb();
-					SPList users = site.SiteUserInfoList;
-					// Profile.userID must be an item ID in the site user info list of the root web
-					// at siteUrl.
-					SPListItem thisUser = users.GetItemById(Profile.userID);
-					// The casts leave pictureURL or email null when the field is empty.
-					Profile.pictureURL = (string)thisUser["Picture"];
-					Profile.email = (string)thisUser["EMail"];
-					// EMail / Picture
-					site.Dispose();
-					// The web is disposed before its site; neither is disposed if the lookup
-					// throws.
-					thisSite.Dispose();
+					// The web is disposed before its site, also when the lookup throws.
+					using (SPSite thisSite = new SPSite(siteUrl))
+					using (SPWeb site = thisSite.OpenWeb())
+					{
+						SPList users = site.SiteUserInfoList;
+						// Profile.userID must be an item ID in the site user info list of the root web
+						// at siteUrl.
+						SPListItem thisUser = users.GetItemById(Profile.userID);
+						// The casts leave pictureURL or email null when the field is empty.
+						Profile.pictureURL = (string)thisUser["Picture"];
+						Profile.email = (string)thisUser["EMail"];
+						// EMail / Picture
+					}
 				}
 			}
 		}

@@ -375,7 +375,7 @@ namespace WelsaNor
             //convert the incoming value to string
             if (objField != null)
             {
-                myConnField = (string)objField;
+                myConnField = objField.ToString();
             }
         }
 
@@ -520,7 +520,7 @@ namespace WelsaNor
             {
                 #region render ajax javascript call
                 //load the jQuery library from the CDN
-                string url = @"http://ajax.aspnetcdn.com/ajax/jQuery/jquery-1.10.2.js";
+                string url = @"https://ajax.aspnetcdn.com/ajax/jQuery/jquery-1.10.2.js";
                 if (!this.Page.ClientScript.IsClientScriptBlockRegistered(url))
                 {
                     string jq = string.Format("<script language='javascript' src='{0}'></script>", url);

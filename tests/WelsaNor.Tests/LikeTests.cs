@@ -17,7 +17,7 @@ namespace WelsaNor.Tests
         public void AjaxModeLoadsTheAsyncPageWithTheStoredValues()
         {
             string host = RollupTests.Part("p.PageSize=2&p.Category=News&p.Options=ajax=1");
-            Assert.Contains("<script language='javascript' src='http://ajax.aspnetcdn.com/ajax/jQuery/jquery-1.10.2.js'></script>", host);
+            Assert.Contains("<script language='javascript' src='https://ajax.aspnetcdn.com/ajax/jQuery/jquery-1.10.2.js'></script>", host);
             Assert.Empty(RollupTests.Titles(host));
             string key = Regex.Match(host, "<div id='AENR([0-9a-f]+)' class=AENRajax></div><script>function AENRpaging\\(n\\)\\{jQuery\\('#AENR\\1'\\)"
                 + "\\.load\\('/_layouts/WelsaNor/AENRAsync.aspx\\?aenrkey=\\1&AENRpage='\\+n\\+' #AENRasync'\\);\\}jQuery\\(function\\(\\)\\{AENRpaging\\(0\\);\\}\\);</script>").Groups[1].Value;

@@ -34,6 +34,7 @@ namespace WelsaNor.Tests
             string html = Part("p.Header=" + Uri.EscapeDataString("<h2>News</h2>") + "&p.Footer=" + Uri.EscapeDataString("<p>End</p>"));
             Assert.Equal(new[] { "Alpha", "Bravo", "Echo", "Delta", "Golf" }, Titles(html));
             Assert.Matches(new Regex("<div class=\"AENR AEWebpart\"><h2>News</h2><table class='AENRitem AENRitemTop'.*Golf</span>.*<p>End</p></div>", RegexOptions.Singleline), html);
+            Assert.Contains(">Juliet &lt;b&gt;new&lt;/b&gt;</span>", Part("p.SiteName=/sites/other"));
         }
 
         [Theory]
