@@ -93,7 +93,7 @@ namespace WelsaNor
                         int rowsProcessed = 0;
                         if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>Data Columns=";
 
-                        System.Globalization.CultureInfo enUS = System.Globalization.CultureInfo.InvariantCulture;
+                        System.Globalization.CultureInfo invariant = System.Globalization.CultureInfo.InvariantCulture;
 
                         foreach (System.Data.DataRowView row in dataView)
                         {
@@ -101,13 +101,13 @@ namespace WelsaNor
                             {
                                 string name = column.Caption;
                                 if (renderOptions.Owner.trace && rowsProcessed == 0) renderOptions.Owner.debugOutput += "<br>-" + name;
-                                bool bFlag = (name == "Created" || name == "Modified" || name == renderOptions.expires || name == "StartDate");
+                                bool isDateColumn = (name == "Created" || name == "Modified" || name == renderOptions.expires || name == "StartDate");
                                 for (int i = 0; i < queryData.dataColumns.Count; i++)
                                 {
-                                    if (name == queryData.dataColumns[i].ToString()) bFlag = true;
+                                    if (name == queryData.dataColumns[i].ToString()) isDateColumn = true;
                                 }
 
-                                if (bFlag)
+                                if (isDateColumn)
                                 { // if date column
                                     if (rowsProcessed == 0 && renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "|Date";
                                     try
@@ -115,14 +115,14 @@ namespace WelsaNor
                                         if (!string.IsNullOrEmpty(row[name].ToString()))
                                         {
                                             if (rowsProcessed == 0 && renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "=" + row[name].ToString();
-                                            DateTime myDate = DateTime.Parse(row[name].ToString(), enUS);
+                                            DateTime myDate = DateTime.Parse(row[name].ToString(), invariant);
                                             if (rowsProcessed == 0 && renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "|" + myDate;
                                             row[name + "2"] = myDate;
                                         }
                                     }
                                     catch (Exception e)
                                     {
-                                        renderOptions.Owner.errorLog += "<br>Date Column Error: " + e.Message;
+                                        renderOptions.Owner.rollupHtml += "<br>Date Column Error: " + e.Message;
                                         if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<br>Date Column Error: " + e.Message + "<br>" + e.StackTrace;
                                     }
                                 } // end if date column
@@ -197,7 +197,7 @@ namespace WelsaNor
                                 }
                                 catch (Exception e)
                                 {
-                                    renderOptions.Owner.errorLog += "Property Filter {today} Error:" + filter + "<br>" + e.Message;
+                                    renderOptions.Owner.rollupHtml += "Property Filter {today} Error:" + filter + "<br>" + e.Message;
                                 }
                                 try
                                 {
@@ -268,10 +268,10 @@ namespace WelsaNor
                             bool bSkip = false;
                             int iMatch = 0;
                             string thisFullPath = parentUrl + "/" + SPAnnouncementsList.Title;
-                            for (int i = 0; i < queryData.Blogs.Count; i++)
+                            for (int i = 0; i < queryData.itemListPaths.Count; i++)
                             {
                                 renderOptions.reason = 14;
-                                if (thisFullPath == (string)queryData.Blogs[i])
+                                if (thisFullPath == (string)queryData.itemListPaths[i])
                                 {
                                     iMatch++;
                                     if (iMatch >= renderOptions.nbrItemsPerList)
@@ -305,9 +305,9 @@ namespace WelsaNor
                                     if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>checking " + thisFullPath2 + " - " + queryData.includes[i];
                                     if (queryData.includes[i].StartsWith("!") && queryData.includes[i].EndsWith("*"))
                                     {
-                                        string eMask = queryData.includes[i].Substring(1);
-                                        eMask = "/" + eMask.Replace("*", "").ToLower();
-                                        if (thisFullPath2.ToLower().StartsWith(eMask))
+                                        string excludeMask = queryData.includes[i].Substring(1);
+                                        excludeMask = "/" + excludeMask.Replace("*", "").ToLower();
+                                        if (thisFullPath2.ToLower().StartsWith(excludeMask))
                                         {
                                             if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += " ..excluding";
                                             bInclude = false;
@@ -350,16 +350,16 @@ namespace WelsaNor
                             {
                                 if (bInclude)
                                 {
-                                    string prependDetailsURL = "";
-                                    queryData.Blogs.Add(thisFullPath);
+                                    string itemHtml = "";
+                                    queryData.itemListPaths.Add(thisFullPath);
                                     if (renderOptions.Owner.paging)
                                     {// check for paging...
-                                        if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>paging check=" + queryData.count + "/" + renderOptions.Owner.pageNbr + "/" + queryData.pCount;
-                                        if (queryData.count < renderOptions.Owner.pageNbr * renderOptions.Owner.pageSize || queryData.pCount >= renderOptions.Owner.pageSize)
+                                        if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>paging check=" + queryData.count + "/" + renderOptions.Owner.pageNbr + "/" + queryData.pageItemCount;
+                                        if (queryData.count < renderOptions.Owner.pageNbr * renderOptions.Owner.pageSize || queryData.pageItemCount >= renderOptions.Owner.pageSize)
                                         {
                                             if (renderOptions.Owner.trace)
                                             {
-                                                if (queryData.pCount >= renderOptions.Owner.pageSize) renderOptions.Owner.debugOutput += "..page size reached";
+                                                if (queryData.pageItemCount >= renderOptions.Owner.pageSize) renderOptions.Owner.debugOutput += "..page size reached";
                                                 else renderOptions.Owner.debugOutput += "..skipping page " + queryData.count;
                                             }
                                             queryData.count++;
@@ -369,8 +369,8 @@ namespace WelsaNor
                                     }
                                     if (renderOptions.layout == Layouts.Grid && !renderOptions.customItemContainer)
                                     {
-                                        if (queryData.pCount % renderOptions.nbrColumns == 0) prependDetailsURL += "<tr>";
-                                        prependDetailsURL += "<td valign=top width=" + queryData.columnWidth + "% >";
+                                        if (queryData.pageItemCount % renderOptions.nbrColumns == 0) itemHtml += "<tr>";
+                                        itemHtml += "<td valign=top width=" + queryData.columnWidth + "% >";
                                     }
                                     if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<br><b>adding</b> " + SPAnnouncementsList.ParentWebUrl;
                                     renderOptions.reason = 17;
@@ -407,14 +407,14 @@ namespace WelsaNor
                                                         parentUrl2 = parentUrl2.Substring(eLoc2);
                                                     if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "|" + parentUrl2;
                                                 }
-                                                string myHost = siteCollection;
-                                                eLoc2 = myHost.IndexOf("//");
-                                                if (eLoc2 > 0) myHost = myHost.Substring(eLoc2 + 2);
-                                                eLoc2 = myHost.IndexOf("/");
-                                                if (eLoc2 > 0) myHost = myHost.Substring(eLoc2);
-                                                if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "|" + myHost;
-                                                if (parentUrl2.ToLower().StartsWith(myHost.ToLower()))
-                                                    parentUrl2 = parentUrl2.Substring(myHost.Length);
+                                                string sitePath = siteCollection;
+                                                eLoc2 = sitePath.IndexOf("//");
+                                                if (eLoc2 > 0) sitePath = sitePath.Substring(eLoc2 + 2);
+                                                eLoc2 = sitePath.IndexOf("/");
+                                                if (eLoc2 > 0) sitePath = sitePath.Substring(eLoc2);
+                                                if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "|" + sitePath;
+                                                if (parentUrl2.ToLower().StartsWith(sitePath.ToLower()))
+                                                    parentUrl2 = parentUrl2.Substring(sitePath.Length);
                                                 if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>parentUrl 2=" + parentUrl2;
                                                 parentUrl2 = siteCollection + parentUrl2;
                                             }
@@ -452,7 +452,7 @@ namespace WelsaNor
                                                     if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>External link=" + detailsURL;
                                                 }
                                             }
-                                            catch (Exception e) { renderOptions.Owner.errorLog += "<br>DetailView error:" + e.Message; }
+                                            catch (Exception e) { renderOptions.Owner.rollupHtml += "<br>DetailView error:" + e.Message; }
                                         }
                                         else
                                         {
@@ -535,15 +535,15 @@ namespace WelsaNor
                                     if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<br>Title=" + itemTitle;
                                     if (itemTitle.EndsWith(".aspx")) itemTitle = itemTitle.Replace(".aspx", "");
                                     if (queryData.rssFeed) queryData.rss += "<title>" + itemTitle + "</title>" + System.Environment.NewLine;
-                                    string cClass = "AENRitemtitle";
-                                    if (queryData.count == 0) cClass += " AENRitemTitleTop";
-                                    itemTitle = "<span class='" + cClass + "' style='" + renderOptions.titleStyle + "'>" + itemTitle + "</span>";
+                                    string titleClass = "AENRitemtitle";
+                                    if (queryData.count == 0) titleClass += " AENRitemTitleTop";
+                                    itemTitle = "<span class='" + titleClass + "' style='" + renderOptions.titleStyle + "'>" + itemTitle + "</span>";
                                     if (renderOptions.layout != Layouts.single && renderOptions.Owner.SPVersion < 15) itemTitle = "<strong>" + itemTitle + "</strong>";
                                     string newFlag = "";
                                     if (renderOptions.Owner._NewFlag)
                                     {
-                                        DateTime myDate2 = DateTime.Parse(row[queryData.showDateField].ToString());
-                                        if (myDate2.AddDays(queryData.newFlagDays) >= DateTime.Today)
+                                        DateTime itemDate = DateTime.Parse(row[queryData.showDateField].ToString());
+                                        if (itemDate.AddDays(queryData.newFlagDays) >= DateTime.Today)
                                         {
                                             if (renderOptions.Owner.SPVersion > 15)
                                                 newFlag = "<span class='ms-newdocument-iconouter'><img class='ms-newdocument-icon' src='/_layouts/15/images/spcommon.png?rev=40' alt='new' title='new'></span>";
@@ -672,16 +672,16 @@ namespace WelsaNor
                                         }
                                         renderOptions.reason = 26;
                                         if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>Clopper:<textarea rows=2 cols=80>" + bodyDetails + "</textarea>";
-                                        string[] bParms = bodyDetails.Split(' ');
+                                        string[] words = bodyDetails.Split(' ');
                                         int moreNbr = queryData.more;
-                                        if (renderOptions.nikEnabled && queryData.count > 0) moreNbr = moreNbr / 2;
-                                        if (bParms.Length > moreNbr && renderOptions.Owner._SuppressHtml)
+                                        if (renderOptions.headlineList && queryData.count > 0) moreNbr = moreNbr / 2;
+                                        if (words.Length > moreNbr && renderOptions.Owner._SuppressHtml)
                                         {
                                             renderOptions.reason = 27;
                                             bodyDetails = "";
                                             for (int i = 0; i < moreNbr; i++)
                                             {
-                                                bodyDetails += bParms[i];
+                                                bodyDetails += words[i];
                                                 if (i < moreNbr - 1) bodyDetails += " ";
                                             }
                                             if (moreNbr > 0)
@@ -733,10 +733,10 @@ namespace WelsaNor
                                     thisUser2.userID = -1; thisUser2.email = "";
                                     string AuthorName = "";
                                     if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>Getting Author";
-                                    if (row[queryData.Author] != null)
+                                    if (row[queryData.authorField] != null)
                                     {
                                         renderOptions.reason = 29;
-                                        string Author = row[queryData.Author].ToString();
+                                        string Author = row[queryData.authorField].ToString();
                                         if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "=" + Author;
                                         if (!string.IsNullOrEmpty(Author))
                                         {
@@ -777,24 +777,24 @@ namespace WelsaNor
                                     }
                                     // add category to table row
                                     renderOptions.reason = 30;
-                                    bool bypass = false;
-                                    if (renderOptions.nikEnabled && queryData.count == 0) bypass = true;
+                                    bool isHeadline = false;
+                                    if (renderOptions.headlineList && queryData.count == 0) isHeadline = true;
                                     string rowClass = "AENRitem";
-                                    bool eraseMe = false;
+                                    bool isHidden = false;
                                     if (queryData.count == 0) rowClass += " AENRitemTop";
                                     else if (queryData.count % 2 != 0) rowClass += " AENRitemAlternate";
-                                    string lStyle = queryData.itemStyle;
+                                    string tableStyle = queryData.itemStyle;
                                     if (renderOptions.hasTabs)
                                     {
                                         if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>cat=" + myCat;
                                         rowClass += " AENRcat " + myCat.Substring(1).Replace(" ", "_");
-                                        eraseMe = (myCat != queryData.firstCategory);
-                                        if (eraseMe) lStyle += ";display:none";
+                                        isHidden = (myCat != queryData.firstCategory);
+                                        if (isHidden) tableStyle += ";display:none";
                                     }
-                                    if (!renderOptions.nikEnabled || queryData.count == 0)
+                                    if (!renderOptions.headlineList || queryData.count == 0)
                                     {
                                         if (renderOptions.layout != Layouts.single && !renderOptions.customItemContainer)
-                                            prependDetailsURL += "<table class='" + rowClass + "' width=100% cellpadding=0 cellspacing=0 style='" + lStyle + "'><tr style='" + queryData.rowStyle + "'>";
+                                            itemHtml += "<table class='" + rowClass + "' width=100% cellpadding=0 cellspacing=0 style='" + tableStyle + "'><tr style='" + queryData.rowStyle + "'>";
                                     }
                                     string bodyClass = "AENRbody";
                                     if (queryData.count == 0) bodyClass += " AENRbodyTop";
@@ -840,9 +840,9 @@ namespace WelsaNor
                                                     if (bLoc >= 0)
                                                     {
                                                         HttpRequest request = System.Web.HttpContext.Current.Request;
-                                                        string port = request.Url.Scheme;
-                                                        string url = request.Url.Host.ToString();
-                                                        thisUser2.pictureURL = port + "://" + url + "/" + thisUser2.pictureURL.Substring(bLoc + 2);
+                                                        string scheme = request.Url.Scheme;
+                                                        string host = request.Url.Host.ToString();
+                                                        thisUser2.pictureURL = scheme + "://" + host + "/" + thisUser2.pictureURL.Substring(bLoc + 2);
                                                     }
                                                 }
                                             }
@@ -862,7 +862,7 @@ namespace WelsaNor
                                                     {
                                                         ElevatedAuthorLoader authorLoader = new ElevatedAuthorLoader();
                                                         authorLoader.Profile = thisUser2;
-                                                        authorLoader.Profiles = this;
+                                                        authorLoader.Context = this;
                                                         authorLoader.Feed = queryData;
                                                         authorLoader.Settings = renderOptions;
                                                         authorLoader.siteUrl = SPContext.Current.Web.Url;
@@ -901,7 +901,7 @@ namespace WelsaNor
                                                 }
 
                                             }
-                                            catch (Exception e) { renderOptions.Owner.errorLog += @"<td><b>" + e.Message + "</b></td>"; }
+                                            catch (Exception e) { renderOptions.Owner.rollupHtml += @"<td><b>" + e.Message + "</b></td>"; }
                                         }
                                         else
                                         {
@@ -951,66 +951,66 @@ namespace WelsaNor
                                     if (!string.IsNullOrEmpty(thisUser2.pictureURL) || queryData.showPictures == Pictures.Extra_Column)
                                     {
                                         renderOptions.reason = 35;
-                                        string imageBorder2 = "";
-                                        if (renderOptions.imageBorder) imageBorder2 = "border:1px solid silver;";
+                                        string imageStyle = "";
+                                        if (renderOptions.imageBorder) imageStyle = "border:1px solid silver;";
                                         string pictureScript = "";
                                         if (renderOptions.linkImage)
                                         {
-                                            imageBorder2 += "cursor:pointer;";
+                                            imageStyle += "cursor:pointer;";
                                             pictureScript = linkScript;
                                         }
                                         if (thisUser2.pictureURL == "empty")
                                         {
                                             thisUser2.pictureURL = renderOptions.Owner.iconPath + @"empty.gif";
-                                            imageBorder2 = "";
+                                            imageStyle = "";
                                         }
                                         thisUser2.pictureURL = thisUser2.pictureURL.Replace("'", "%27"); // single quote
                                         if (renderOptions.layout == Layouts.featured && queryData.count == 0)
                                         {
-                                            prependDetailsURL += "<td class='" + bodyClass + "' valign=top style='width:100%;padding-bottom:5px;position:relative'>";
+                                            itemHtml += "<td class='" + bodyClass + "' valign=top style='width:100%;padding-bottom:5px;position:relative'>";
                                             if (!string.IsNullOrEmpty(thisUser2.pictureURL))
                                             {
                                                 if (!string.IsNullOrEmpty(renderOptions.featuredImageStyle))
-                                                    prependDetailsURL += "<div " + pictureScript + " class=AENRtopimage style='width:100%;height:200px;background-image:url(\"" + thisUser2.pictureURL.Replace("'", "%27")
+                                                    itemHtml += "<div " + pictureScript + " class=AENRtopimage style='width:100%;height:200px;background-image:url(\"" + thisUser2.pictureURL.Replace("'", "%27")
                                                         + "\");background-repeat:no-repeat;background-size:cover;" + renderOptions.featuredImageStyle + "'></div>";
                                                 else
                                                 {
                                                     if (renderOptions.linkImage && string.IsNullOrEmpty(pictureScript))
-                                                        prependDetailsURL += linkText;
-                                                    prependDetailsURL += "<img " + pictureScript + " class=AENRtopimage border=0 style='" + imageBorder2
+                                                        itemHtml += linkText;
+                                                    itemHtml += "<img " + pictureScript + " class=AENRtopimage border=0 style='" + imageStyle
                                                         + "margin-top:3px;padding:2px;width:100%;" + renderOptions.pictureStyle + "' src='" + thisUser2.pictureURL.Replace("'", "%27") + "'>";
                                                     if (renderOptions.linkImage && string.IsNullOrEmpty(pictureScript))
-                                                        prependDetailsURL += "</a>";
+                                                        itemHtml += "</a>";
                                                 }
                                             }
                                         }
                                         else if (renderOptions.layout == Layouts.indented || renderOptions.layout == Layouts.featured)
                                         {
-                                            prependDetailsURL += "<td class=AENRpicture rowspan=2 valign=top style='width:" + queryData.thumbnailHeight + "px'>";
+                                            itemHtml += "<td class=AENRpicture rowspan=2 valign=top style='width:" + queryData.thumbnailHeight + "px'>";
                                             if (!string.IsNullOrEmpty(thisUser2.pictureURL))
                                             {
-                                                if (renderOptions.cropImage > 0) prependDetailsURL += "<div class=AENRcrop style='position:relative;width:100%;height:" + renderOptions.cropImage + "px;overflow:hidden'>";
+                                                if (renderOptions.cropImage > 0) itemHtml += "<div class=AENRcrop style='position:relative;width:100%;height:" + renderOptions.cropImage + "px;overflow:hidden'>";
                                                 if (renderOptions.linkImage && string.IsNullOrEmpty(pictureScript))
-                                                    prependDetailsURL += linkText;
-                                                prependDetailsURL += "<img " + pictureScript + " class=AENRimage border=0 style='" + imageBorder2
+                                                    itemHtml += linkText;
+                                                itemHtml += "<img " + pictureScript + " class=AENRimage border=0 style='" + imageStyle
                                                     + "margin-top:3px;padding:2px;" + renderOptions.pictureStyle + "' width=" + queryData.thumbnailHeight + " src='" + thisUser2.pictureURL + "'>";
                                                 if (renderOptions.linkImage && string.IsNullOrEmpty(pictureScript))
-                                                    prependDetailsURL += "</a>";
-                                                if (renderOptions.cropImage > 0) prependDetailsURL += "</div>";
+                                                    itemHtml += "</a>";
+                                                if (renderOptions.cropImage > 0) itemHtml += "</div>";
                                             }
-                                            prependDetailsURL += "</td>";
+                                            itemHtml += "</td>";
                                         }
                                         else
                                         {
-                                            if (bypass)
+                                            if (isHeadline)
                                             {
-                                                prependDetailsURL += "<td class=AENRpicture valign=top style='width:" + queryData.thumbnailHeight + "px'>";
+                                                itemHtml += "<td class=AENRpicture valign=top style='width:" + queryData.thumbnailHeight + "px'>";
                                                 if (!string.IsNullOrEmpty(thisUser2.pictureURL))
                                                 {
-                                                    prependDetailsURL += "<img style='" + renderOptions.pictureStyle + "' width=" + queryData.thumbnailHeight + " src='" + thisUser2.pictureURL + "'>";
+                                                    itemHtml += "<img style='" + renderOptions.pictureStyle + "' width=" + queryData.thumbnailHeight + " src='" + thisUser2.pictureURL + "'>";
                                                 }
-                                                prependDetailsURL += "</td>";
-                                                prependDetailsURL += "<td class='" + bodyClass + "' valign=top style='padding:5px;" + renderOptions.bodyStyle + "'><p class=AENRtitle>" + queryData.wpTitle + "</p>";
+                                                itemHtml += "</td>";
+                                                itemHtml += "<td class='" + bodyClass + "' valign=top style='padding:5px;" + renderOptions.bodyStyle + "'><p class=AENRtitle>" + queryData.wpTitle + "</p>";
                                             }
                                         }
                                     }
@@ -1026,7 +1026,7 @@ namespace WelsaNor
                                             renderOptions.reason = 36;
                                             int iStart = 0;
                                             if (queryData.showPictures == Pictures.Extra_Column) iStart = 1;
-                                            int myNbr = 0;
+                                            int extraNbr = 0;
                                             for (int i = iStart; i < queryData.extraColumns.Length; i++)
                                             {
                                                 if (row[queryData.extraColumns[i]] != null)
@@ -1094,10 +1094,10 @@ namespace WelsaNor
                                                         if (!string.IsNullOrEmpty(queryData.extraFormat[i]))
                                                         {
                                                             renderOptions.reason = 39;
-                                                            DateTime myDate95;
-                                                            if (DateTime.TryParse(thisExtraData, out myDate95))
+                                                            DateTime extraDate;
+                                                            if (DateTime.TryParse(thisExtraData, out extraDate))
                                                             {
-                                                                thisExtraData = string.Format(queryData.extraFormat[i], myDate95);
+                                                                thisExtraData = string.Format(queryData.extraFormat[i], extraDate);
                                                                 if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<br>Extra Format (Date):" + queryData.extraFormat[i] + "=" + thisExtraData;
                                                             }
                                                             else
@@ -1110,18 +1110,18 @@ namespace WelsaNor
                                                             }
                                                         }
                                                         thisExtraData = thisExtraData.Replace(";#", "");
-                                                        if (myNbr == 0)
+                                                        if (extraNbr == 0)
                                                         {
                                                             footer1 = thisExtraData;
-                                                            string aLoc = "#aaa";
+                                                            string swatchColor = "#aaa";
                                                             if (queryData.extraColorSwatches != null)
                                                             {
                                                                 for (int a = 0; a < queryData.extraColorSwatches.Length; a++)
                                                                 {
                                                                     if (queryData.extraColorSwatches[a].StartsWith(footer1 + "="))
                                                                     {
-                                                                        int aLoc2 = queryData.extraColorSwatches[a].IndexOf("=");
-                                                                        aLoc = queryData.extraColorSwatches[a].Substring(aLoc2 + 1);
+                                                                        int colorLoc = queryData.extraColorSwatches[a].IndexOf("=");
+                                                                        swatchColor = queryData.extraColorSwatches[a].Substring(colorLoc + 1);
                                                                         break;
                                                                     }
                                                                 }
@@ -1129,29 +1129,29 @@ namespace WelsaNor
                                                             if (!renderOptions.layoutTemplate.Contains("{extra}"))
                                                             {
                                                                 if (queryData.extraColorSwatches != null)
-                                                                    footer0 += "<span class='AENRextra' style='background:" + aLoc + ";color:white;display:inline-block;padding:0 4px 1px 4px'>" + footer1 + "</span>";
+                                                                    footer0 += "<span class='AENRextra' style='background:" + swatchColor + ";color:white;display:inline-block;padding:0 4px 1px 4px'>" + footer1 + "</span>";
                                                                 else
                                                                     footer0 += "<span class='AENRextra'>" + footer1 + "</span>";
                                                             }
                                                         }
-                                                        else if (myNbr == 1)
+                                                        else if (extraNbr == 1)
                                                         {
                                                             footer2 = thisExtraData;
                                                             if (!renderOptions.layoutTemplate.Contains("{extra}")) footer0 += "<span class='AENRextra'>" + footer2 + "</span>";
                                                         }
-                                                        else if (myNbr == 2)
+                                                        else if (extraNbr == 2)
                                                         {
                                                             footer3 = thisExtraData;
                                                             if (!renderOptions.layoutTemplate.Contains("{extra}")) footer0 += "<span class='AENRextra'>" + footer3 + "</span>";
                                                         }
-                                                        else if (myNbr == 3)
+                                                        else if (extraNbr == 3)
                                                         {
                                                             footer4 = thisExtraData;
                                                             if (!renderOptions.layoutTemplate.Contains("{extra}")) footer0 += "<span class='AENRextra'>" + footer4 + "</span>";
                                                         }
                                                     }
                                                 }
-                                                myNbr++;
+                                                extraNbr++;
                                             }
                                         }
                                     }
@@ -1247,27 +1247,27 @@ namespace WelsaNor
                                             + SPAnnouncementsList.Title + "</a>";
                                     }
                                     string thisItemTimeStamp = "";
-                                    if (queryData.showDate && !renderOptions.nikEnabled)
+                                    if (queryData.showDate && !renderOptions.headlineList)
                                     {
                                         renderOptions.reason = 47;
                                         if (renderOptions.layout != Layouts.embedded && renderOptions.layout != Layouts.Grid)
                                         {
                                             if (footer0 != "") footer0 += " | ";
                                         }
-                                        DateTime myDate3 = DateTime.Parse(row[queryData.showDateField].ToString());
-                                        if (queryData.rssFeed) queryData.rss += "<pubDate>" + myDate3.ToUniversalTime().ToString("R") + "</pubDate>" + System.Environment.NewLine;
+                                        DateTime itemDate = DateTime.Parse(row[queryData.showDateField].ToString());
+                                        if (queryData.rssFeed) queryData.rss += "<pubDate>" + itemDate.ToUniversalTime().ToString("R") + "</pubDate>" + System.Environment.NewLine;
                                         if (renderOptions.showTimeDelta)
                                         {
                                             DateTime serverTime = SPUtility.GetServerNow(myWeb);
                                             DateTime wfeDateLocal = myWeb.RegionalSettings.TimeZone.UTCToLocalTime(serverTime);
-                                            thisItemTimeStamp = SPUtility.TimeDeltaAsString(myDate3, wfeDateLocal);
+                                            thisItemTimeStamp = SPUtility.TimeDeltaAsString(itemDate, wfeDateLocal);
                                             if (thisItemTimeStamp == "No Date") thisItemTimeStamp = "Today";
                                             if (renderOptions.layout != Layouts.embedded && renderOptions.layout != Layouts.Grid)
                                                 footer0 += renderOptions.datePrefix + thisItemTimeStamp;
                                         }
                                         else
                                         {
-                                            thisItemTimeStamp = String.Format("{0:" + renderOptions.dateFormat + "}", myDate3);
+                                            thisItemTimeStamp = String.Format("{0:" + renderOptions.dateFormat + "}", itemDate);
                                             if (renderOptions.layout != Layouts.embedded && renderOptions.layout != Layouts.Grid)
                                                 footer0 += renderOptions.datePrefix + thisItemTimeStamp;
                                         }
@@ -1302,13 +1302,13 @@ namespace WelsaNor
                                     if (renderOptions.layout == ValviRioRollup.Layouts.single)
                                     {
                                         renderOptions.reason = 49;
-                                        prependDetailsURL += "<tr>";
+                                        itemHtml += "<tr>";
                                         if (queryData.showDate)
                                         {
-                                            DateTime abc = DateTime.Parse(row[queryData.showDateField].ToString());
-                                            prependDetailsURL += "<td nowrap valign=top width=5% class=AENRdate>" + renderOptions.datePrefix + String.Format("{0:" + renderOptions.dateFormat + "}", abc) + "</td>";
+                                            DateTime itemDate = DateTime.Parse(row[queryData.showDateField].ToString());
+                                            itemHtml += "<td nowrap valign=top width=5% class=AENRdate>" + renderOptions.datePrefix + String.Format("{0:" + renderOptions.dateFormat + "}", itemDate) + "</td>";
                                         }
-                                        prependDetailsURL += "<td width=95% valign=top class='" + bodyClass + "' style='" + renderOptions.bodyStyle + "'>" +
+                                        itemHtml += "<td width=95% valign=top class='" + bodyClass + "' style='" + renderOptions.bodyStyle + "'>" +
                                         itemTitle + "</tr>";
                                     }
                                     else if (renderOptions.layout == Layouts.embedded || renderOptions.layout == Layouts.Grid || renderOptions.layout == ValviRioRollup.Layouts.Newsroom || !string.IsNullOrEmpty(renderOptions.layoutTemplate))
@@ -1354,22 +1354,22 @@ namespace WelsaNor
                                             lTemplate = lTemplate.Replace("[rowClass]", rowClass);
                                             lTemplate = lTemplate.Replace("[style]", queryData.itemStyle);
                                             if (renderOptions.customItemContainer)
-                                                prependDetailsURL += lTemplate;
+                                                itemHtml += lTemplate;
                                             else
                                             {
-                                                prependDetailsURL += "<td class='" + bodyClass + "' valign=top style='padding:5px;" + renderOptions.bodyStyle + "'>";
-                                                prependDetailsURL += lTemplate;
-                                                prependDetailsURL += "</td></tr>";
+                                                itemHtml += "<td class='" + bodyClass + "' valign=top style='padding:5px;" + renderOptions.bodyStyle + "'>";
+                                                itemHtml += lTemplate;
+                                                itemHtml += "</td></tr>";
                                             }
                                         }
                                         else
                                         {
-                                            prependDetailsURL += "<td class='" + bodyClass + "' valign=top style='padding:5px;"
+                                            itemHtml += "<td class='" + bodyClass + "' valign=top style='padding:5px;"
                                                 + renderOptions.bodyStyle + "'>"
                                                 + itemTitle + "<br/>";
                                             if (queryData.showDate)
                                             {
-                                                prependDetailsURL += "<p class=AENRdate>" + renderOptions.datePrefix + thisItemTimeStamp + @"</p>";
+                                                itemHtml += "<p class=AENRdate>" + renderOptions.datePrefix + thisItemTimeStamp + @"</p>";
                                             }
                                             if (!string.IsNullOrEmpty(thisUser2.pictureURL))
                                             {
@@ -1380,15 +1380,15 @@ namespace WelsaNor
                                                     tempStyle += ";cursor:pointer";
                                                     tempScript = linkScript;
                                                 }
-                                                prependDetailsURL += "<div style='float:left;padding-right:10px'>";
-                                                prependDetailsURL += "<img " + tempScript + " style='" + tempStyle + "' width="
+                                                itemHtml += "<div style='float:left;padding-right:10px'>";
+                                                itemHtml += "<img " + tempScript + " style='" + tempStyle + "' width="
                                                     + queryData.thumbnailHeight + " src='" + thisUser2.pictureURL.Replace("'", "%27") + "'>";
-                                                prependDetailsURL += "</div>";
+                                                itemHtml += "</div>";
                                             }
-                                            prependDetailsURL += bodyDetails + "</td></tr>";
+                                            itemHtml += bodyDetails + "</td></tr>";
                                         }
                                         if (footer0 != "" && !renderOptions.customItemContainer)
-                                            prependDetailsURL += "<tr><td valign=bottom><div class=AENRfooter style='padding:5px;" + renderOptions.footerStyle + "'>" + footer0 + @"</div></td></tr>";
+                                            itemHtml += "<tr><td valign=bottom><div class=AENRfooter style='padding:5px;" + renderOptions.footerStyle + "'>" + footer0 + @"</div></td></tr>";
 
                                     }
                                     else if (renderOptions.layout == Layouts.Cards)
@@ -1426,87 +1426,87 @@ namespace WelsaNor
                                         lTemplate = lTemplate.Replace("{url}", detailsURL);
                                         lTemplate = lTemplate.Replace("{footer}", footer0);
                                         lTemplate = lTemplate.Replace("[rowClass]", rowClass);
-                                        if (eraseMe) lTemplate = lTemplate.Replace("[hidden];", "display:none;");
+                                        if (isHidden) lTemplate = lTemplate.Replace("[hidden];", "display:none;");
                                         else lTemplate = lTemplate.Replace("[hidden]", "");
-                                        prependDetailsURL += lTemplate;
+                                        itemHtml += lTemplate;
                                     }
                                     else if (renderOptions.layout == Layouts.featured)
                                     {
                                         if (queryData.count == 0)
                                         {
-                                            prependDetailsURL += "<div class=AENRfeatured>" + itemTitle + "<br/>" + bodyDetails + "</div>";
+                                            itemHtml += "<div class=AENRfeatured>" + itemTitle + "<br/>" + bodyDetails + "</div>";
                                             if (footer0 != "")
-                                                prependDetailsURL += "<div class=AENRfooter style='padding:5px;" + renderOptions.footerStyle + "'>" + footer0 + @"</div></td></tr>";
+                                                itemHtml += "<div class=AENRfooter style='padding:5px;" + renderOptions.footerStyle + "'>" + footer0 + @"</div></td></tr>";
                                         }
                                         else
                                         {
-                                            prependDetailsURL += "<td class='" + bodyClass + "' valign=top style='padding:5px;"
+                                            itemHtml += "<td class='" + bodyClass + "' valign=top style='padding:5px;"
                                                 + renderOptions.bodyStyle + "'>" + itemTitle + "<br/>" + bodyDetails + @"</td></tr>";
                                             if (footer0 != "")
-                                                prependDetailsURL += "<tr><td valign=bottom><div class=AENRfooter style='padding:5px;" + renderOptions.footerStyle + "'>" + footer0 + @"</div></td></tr>";
+                                                itemHtml += "<tr><td valign=bottom><div class=AENRfooter style='padding:5px;" + renderOptions.footerStyle + "'>" + footer0 + @"</div></td></tr>";
                                         }
                                     }
-                                    else if (!renderOptions.nikEnabled)
+                                    else if (!renderOptions.headlineList)
                                     {
                                         renderOptions.reason = 51;
                                         int sPadding = 5;
                                         if (renderOptions.Owner.isTile) sPadding = 0;
                                         string sBreak = "<br/>";
                                         if (renderOptions.Owner.isSPFx) sBreak = "";
-                                        prependDetailsURL += "<td class='" + bodyClass + "' valign=top style='padding:" + sPadding + "px;"
+                                        itemHtml += "<td class='" + bodyClass + "' valign=top style='padding:" + sPadding + "px;"
                                             + renderOptions.bodyStyle + "'>" + itemTitle + sBreak + bodyDetails + @"</td></tr>";
                                         if (footer0 != "")
-                                            prependDetailsURL += "<tr><td valign=bottom><div class=AENRfooter style='padding:5px;" + renderOptions.footerStyle + "'>" + footer0 + @"</div></td></tr>";
+                                            itemHtml += "<tr><td valign=bottom><div class=AENRfooter style='padding:5px;" + renderOptions.footerStyle + "'>" + footer0 + @"</div></td></tr>";
                                     }
                                     else
                                     {
                                         renderOptions.reason = 52;
-                                        DateTime temp = DateTime.Parse(row[queryData.showDateField].ToString());
-                                        if (queryData.count == 1) prependDetailsURL += "<ul>";
-                                        if (queryData.count > 0) prependDetailsURL += "<li style='" + queryData.itemStyle + "'>";
-                                        prependDetailsURL += itemTitle;
+                                        DateTime itemDate = DateTime.Parse(row[queryData.showDateField].ToString());
+                                        if (queryData.count == 1) itemHtml += "<ul>";
+                                        if (queryData.count > 0) itemHtml += "<li style='" + queryData.itemStyle + "'>";
+                                        itemHtml += itemTitle;
                                         if (queryData.showDate)
                                         {
                                             DateTime serverTime = SPUtility.GetServerNow(myWeb);
                                             DateTime wfeDateLocal = myWeb.RegionalSettings.TimeZone.UTCToLocalTime(serverTime);
                                             if (renderOptions.Owner.trace)
                                             {
-                                                renderOptions.Owner.debugOutput += "<br>News Time=" + temp;
+                                                renderOptions.Owner.debugOutput += "<br>News Time=" + itemDate;
                                                 renderOptions.Owner.debugOutput += "<br>Site Time=" + serverTime;
                                                 renderOptions.Owner.debugOutput += "<br>WFE  Time=" + DateTime.Now;
                                                 renderOptions.Owner.debugOutput += "<br>UTC  Time=" + wfeDateLocal;
                                             }
-                                            thisItemTimeStamp = temp.ToShortDateString();
+                                            thisItemTimeStamp = itemDate.ToShortDateString();
                                             if (renderOptions.showTimeDelta)
                                             {
-                                                thisItemTimeStamp = SPUtility.TimeDeltaAsString(temp, wfeDateLocal);
+                                                thisItemTimeStamp = SPUtility.TimeDeltaAsString(itemDate, wfeDateLocal);
                                                 if (thisItemTimeStamp == "No Date") thisItemTimeStamp = "Today";
                                             }
-                                            prependDetailsURL += "&nbsp;<span class=AENRdate>" + renderOptions.datePrefix + thisItemTimeStamp + "</span>";
+                                            itemHtml += "&nbsp;<span class=AENRdate>" + renderOptions.datePrefix + thisItemTimeStamp + "</span>";
                                         }
-                                        prependDetailsURL += "<br/>" + bodyDetails;
-                                        if (footer0 != "") prependDetailsURL += "<div class=AENRfooter>" + footer0 + "</div>";
-                                        if (queryData.count > 0) prependDetailsURL += "</li>";
+                                        itemHtml += "<br/>" + bodyDetails;
+                                        if (footer0 != "") itemHtml += "<div class=AENRfooter>" + footer0 + "</div>";
+                                        if (queryData.count > 0) itemHtml += "</li>";
                                         renderOptions.reason = 53;
                                     }
                                     renderOptions.reason = 54;
                                     if (!renderOptions.customItemContainer)
                                     {
-                                        if (renderOptions.layout != Layouts.single && (!renderOptions.nikEnabled || queryData.count == 0))
-                                            prependDetailsURL += "</table>";
+                                        if (renderOptions.layout != Layouts.single && (!renderOptions.headlineList || queryData.count == 0))
+                                            itemHtml += "</table>";
                                     }
                                     if (queryData.rssFeed) queryData.rss += "</item>" + System.Environment.NewLine;
                                     if (renderOptions.layout == Layouts.Grid && !renderOptions.customItemContainer)
                                     {
-                                        prependDetailsURL += "</td>";
-                                        if ((queryData.pCount + 1) % renderOptions.nbrColumns == 0) prependDetailsURL += "</tr>";
+                                        itemHtml += "</td>";
+                                        if ((queryData.pageItemCount + 1) % renderOptions.nbrColumns == 0) itemHtml += "</tr>";
                                     }
                                     if (queryData.multipleSiteCollections)
                                     {
                                         if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<br>..adding " + queryData.totalCount;
-                                        queryData.rows.Add(prependDetailsURL);
-                                        DateTime rEntry = DateTime.Parse(row[queryData.sortBy].ToString());
-                                        if (queryData.totalCount < 999) queryData.rowDates[queryData.totalCount] = rEntry.ToString("yy-MM-dd-HH-mm") + "|" + queryData.totalCount;
+                                        queryData.rows.Add(itemHtml);
+                                        DateTime sortDate = DateTime.Parse(row[queryData.sortBy].ToString());
+                                        if (queryData.totalCount < 999) queryData.rowDates[queryData.totalCount] = sortDate.ToString("yy-MM-dd-HH-mm") + "|" + queryData.totalCount;
                                     }
                                     else
                                     {
@@ -1516,15 +1516,15 @@ namespace WelsaNor
                                             if (queryData.currentGroupName != thisGroupName)
                                             {
                                                 queryData.currentGroupName = thisGroupName;
-                                                prependDetailsURL = "<h3 class=AENRgroup>" + thisGroupName + "</h3>" + prependDetailsURL;
+                                                itemHtml = "<h3 class=AENRgroup>" + thisGroupName + "</h3>" + itemHtml;
                                             }
                                         }
-                                        renderOptions.Owner.errorLog += prependDetailsURL; // output result
+                                        renderOptions.Owner.rollupHtml += itemHtml; // output result
                                     }
                                     queryData.count++;
                                     queryData.totalCount++;
                                     if (queryData.count >= renderOptions.nbrNewsItems) break; // exit For loop if we have displayed enough news items
-                                    queryData.pCount++;
+                                    queryData.pageItemCount++;
                                 }
                             }
                         }

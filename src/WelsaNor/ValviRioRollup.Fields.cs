@@ -50,7 +50,7 @@ namespace WelsaNor
 		protected string _SortBy = "";
 		protected string _Options = "";
 		protected string _LicenseKey = "";
-		string errorLog = "";
+		string rollupHtml = "";
 		string debugOutput = "";
 		/// <summary>
 		/// The paging buttons are created with the part instead of on demand, so they exist as
@@ -130,7 +130,7 @@ namespace WelsaNor
 			public bool detailPopSPFx;
 			public bool cleanupBody;
 			public Layouts layout;
-			public bool nikEnabled;
+			public bool headlineList;
 			public int reason;
 			public ValviRioRollup Owner;
 			public System.Web.UI.HtmlTextWriter writer;
@@ -148,7 +148,7 @@ namespace WelsaNor
 			public bool multipleSiteCollections;
 			public Microsoft.SharePoint.SPSiteDataQuery query;
 			public string titleField;
-			public string Author;
+			public string authorField;
 			public bool externalLinks;
 			public string moreText;
 			public string catName;
@@ -171,7 +171,7 @@ namespace WelsaNor
 			public bool suppressTitleLink;
 			public string wpTitle;
 			public string pageUrl;
-			public System.Collections.ArrayList Blogs;
+			public System.Collections.ArrayList itemListPaths;
 			public string[] includes;
 			public string rss;
 			public bool rssFeed;
@@ -189,7 +189,7 @@ namespace WelsaNor
 			public int totalCount;
 			public System.Collections.ArrayList rows;
 			public string[] rowDates;
-			public int pCount;
+			public int pageItemCount;
 			public int columnWidth;
 			public int likesID;
 			public string currentGroup;

@@ -99,7 +99,7 @@ namespace WelsaNor
             queryData.multipleSiteCollections = (siteCollections.Length > 1);
             queryData.query = BuildQuery(extraColumns);
             queryData.titleField = "Title";
-            queryData.Author = "Author";
+            queryData.authorField = "Author";
             queryData.moreText = _MoreText;
             queryData.catName = "Category";
             queryData.extraColumn = _ExtraColumn;
@@ -119,7 +119,7 @@ namespace WelsaNor
             queryData.rowStyle = "";
             queryData.wpTitle = Title;
             queryData.pageUrl = Page.Request.Url.ToString();
-            queryData.Blogs = new ArrayList();
+            queryData.itemListPaths = new ArrayList();
             queryData.rss = "";
             queryData.thumbnailHeight = _ThumbnailHeight;
             queryData.more = _More;
@@ -146,7 +146,7 @@ namespace WelsaNor
                 context.renderOptions = renderOptions;
                 context.siteCollection = siteCollection.Trim();
                 try { context.BuildRollup(); }
-                catch (Exception ex) { errorLog += "<br>Rollup Error (" + renderOptions.reason + "): " + HttpUtility.HtmlEncode(ex.Message); }
+                catch (Exception ex) { rollupHtml += "<br>Rollup Error (" + renderOptions.reason + "): " + HttpUtility.HtmlEncode(ex.Message); }
             }
             if (queryData.multipleSiteCollections)
             {
@@ -155,7 +155,7 @@ namespace WelsaNor
                 Array.Sort(dates);
                 Array.Reverse(dates);
                 for (int i = 0; i < dates.Length && dates[i] != null && i < _NbrItems; i++)
-                    errorLog += queryData.rows[int.Parse(dates[i].Substring(dates[i].IndexOf('|') + 1))];
+                    rollupHtml += queryData.rows[int.Parse(dates[i].Substring(dates[i].IndexOf('|') + 1))];
             }
 
             writer.Write(_Header);
@@ -178,7 +178,7 @@ namespace WelsaNor
             // the rows of these layouts are table rows
             bool rows = (_Layout == Layouts.Grid || _Layout == Layouts.single);
             if (rows) writer.Write("<table class=AENR" + _Layout + " width=100% cellpadding=0 cellspacing=0>");
-            writer.Write(errorLog);
+            writer.Write(rollupHtml);
             if (rows) writer.Write("</table>");
             if (_Layout == Layouts.Cards) writer.Write("<div style='clear:both'></div>");
             if (paging)

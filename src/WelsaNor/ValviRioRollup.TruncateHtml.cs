@@ -59,13 +59,13 @@ namespace WelsaNor
       if (len + HtmlLengthBetween(input, endTag + 1, nextTag) >= limit)
       {
        // compute the balance
-       int LEFT = limit - len;
+       int remaining = limit - len;
 
        // cut it off right here
        ret = input.Substring(0, endTag + 1);
-       // Example: limit 10, len 7, text "a &amp; bcd" decodes to 7 chars; 7+7 >= 10, so LEFT is 3
+       // Example: limit 10, len 7, text "a &amp; bcd" decodes to 7 chars; 7+7 >= 10, so remaining is 3
        // and "a &" is re-encoded as "a &amp;".
-       ret = ret + HtmlSubString(input, endTag + 1, LEFT);
+       ret = ret + HtmlSubString(input, endTag + 1, remaining);
        break; // make use of stack below
       }
 
@@ -153,16 +153,16 @@ namespace WelsaNor
       return 0;
 
      // ditch the htmlcodes
-     string test = HttpUtility.HtmlDecode(innerSection);
+     string decoded = HttpUtility.HtmlDecode(innerSection);
 
-     return test.Length;
+     return decoded.Length;
     }
 
    string HtmlSubString(string input, int start, int length)
     {
-     string div = HttpUtility.HtmlDecode(input.Substring(start).Trim());
+     string decoded = HttpUtility.HtmlDecode(input.Substring(start).Trim());
 
-     return HttpUtility.HtmlEncode(div.Substring(0, length));
+     return HttpUtility.HtmlEncode(decoded.Substring(0, length));
     }
 
   }

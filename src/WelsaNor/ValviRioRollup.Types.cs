@@ -29,7 +29,7 @@ namespace WelsaNor
 			internal sealed class ElevatedAuthorLoader
 			{
 				public AuthorInfo Profile;
-				public RollupContext Profiles;
+				public RollupContext Context;
 				public RollupQueryData Feed;
 				public RenderOptions Settings;
 				public string siteUrl;
@@ -39,10 +39,10 @@ namespace WelsaNor
 					// Opens its own SPSite and SPWeb from the URL so the lookup runs under
 					// whatever identity calls this method.
 					// The web is disposed before its site, also when the lookup throws.
-					using (SPSite thisSite = new SPSite(siteUrl))
-					using (SPWeb site = thisSite.OpenWeb())
+					using (SPSite site = new SPSite(siteUrl))
+					using (SPWeb web = site.OpenWeb())
 					{
-						SPList users = site.SiteUserInfoList;
+						SPList users = web.SiteUserInfoList;
 						// Profile.userID must be an item ID in the site user info list of the root web
 						// at siteUrl.
 						SPListItem thisUser = users.GetItemById(Profile.userID);

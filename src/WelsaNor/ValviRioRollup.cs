@@ -28,7 +28,7 @@ namespace WelsaNor
         private int SPVersion = 14;
         private bool paging = false;
         private int pageNbr;
-        private HiddenField tboxPageNbr;
+        private HiddenField pageNbrField;
         private bool isDisabled = false;
         private bool trace = false;
         private bool ajax = false;
@@ -388,19 +388,19 @@ namespace WelsaNor
 
         private void PagerPrev_Click(Object sender, EventArgs e)
         {
-            if (!string.IsNullOrEmpty(tboxPageNbr.Value)) pageNbr = int.Parse(tboxPageNbr.Value);
+            if (!string.IsNullOrEmpty(pageNbrField.Value)) pageNbr = int.Parse(pageNbrField.Value);
             if (pageNbr > 0)
             {
                 pageNbr--;
-                tboxPageNbr.Value = pageNbr.ToString();
+                pageNbrField.Value = pageNbr.ToString();
             }
         }
 
         private void PagerNext_Click(Object sender, EventArgs e)
         {
-            if (!string.IsNullOrEmpty(tboxPageNbr.Value)) pageNbr = int.Parse(tboxPageNbr.Value);
+            if (!string.IsNullOrEmpty(pageNbrField.Value)) pageNbr = int.Parse(pageNbrField.Value);
             pageNbr++;
-            tboxPageNbr.Value = pageNbr.ToString();
+            pageNbrField.Value = pageNbr.ToString();
         }
 
         protected void RefreshWebpart_Click(object sender, EventArgs e)
@@ -425,15 +425,15 @@ namespace WelsaNor
             debugOutput += "<li><b>OnLoad</b>";
 
             SPVersion = SPFarm.Local.BuildVersion.Major;
-            string UA = (HttpContext.Current.Request.UserAgent ?? "").ToLower();
-            debugOutput += "<br>UA=" + HttpUtility.HtmlEncode(UA);
-            if (SPVersion == 14 && _Layout == Layouts.Cards && !UA.Contains("chrome/") && !_Options.Contains("IE10=0"))
+            string userAgent = (HttpContext.Current.Request.UserAgent ?? "").ToLower();
+            debugOutput += "<br>UA=" + HttpUtility.HtmlEncode(userAgent);
+            if (SPVersion == 14 && _Layout == Layouts.Cards && !userAgent.Contains("chrome/") && !_Options.Contains("IE10=0"))
             {
                 debugOutput += "<br>setting IE10 Mode..";
-                HtmlMeta isuecompat = new HtmlMeta();
-                isuecompat.HttpEquiv = "X-UA-Compatible";
-                isuecompat.Content = "IE=10";
-                this.Page.Header.Controls.AddAt(0, isuecompat);
+                HtmlMeta ieCompatMeta = new HtmlMeta();
+                ieCompatMeta.HttpEquiv = "X-UA-Compatible";
+                ieCompatMeta.Content = "IE=10";
+                this.Page.Header.Controls.AddAt(0, ieCompatMeta);
             }
         }
 
@@ -523,8 +523,8 @@ namespace WelsaNor
                 string url = @"https://ajax.aspnetcdn.com/ajax/jQuery/jquery-1.10.2.js";
                 if (!this.Page.ClientScript.IsClientScriptBlockRegistered(url))
                 {
-                    string jq = string.Format("<script language='javascript' src='{0}'></script>", url);
-                    this.Page.ClientScript.RegisterClientScriptBlock(this.GetType(), url, jq);
+                    string script = string.Format("<script language='javascript' src='{0}'></script>", url);
+                    this.Page.ClientScript.RegisterClientScriptBlock(this.GetType(), url, script);
                 }
                 return;//end ajax
                 #endregion
@@ -581,7 +581,7 @@ namespace WelsaNor
                         _InstallDate = DateTime.Parse(args[32]);
                         trace = (_Options.Contains("trace=1"));
                     }
-                    catch (Exception ex) { errorLog += "<br>Passed Parameters Error: " + ex.Message; }
+                    catch (Exception ex) { rollupHtml += "<br>Passed Parameters Error: " + ex.Message; }
                 }
             }
             #endregion
@@ -591,8 +591,8 @@ namespace WelsaNor
                 string url = "/_layouts/15/images/WelsaNor/AELikes.js";
                 if (!this.Page.ClientScript.IsClientScriptBlockRegistered(url))
                 {
-                    string jq = string.Format("<script language='javascript' src='{0}'></script>", url);
-                    this.Page.ClientScript.RegisterClientScriptBlock(this.GetType(), url, jq);
+                    string script = string.Format("<script language='javascript' src='{0}'></script>", url);
+                    this.Page.ClientScript.RegisterClientScriptBlock(this.GetType(), url, script);
                 }
             }
             #endregion
@@ -644,9 +644,9 @@ namespace WelsaNor
                 this.Controls.Add(next);
                 this.Controls.Add(new LiteralControl("</p>"));
 
-                tboxPageNbr = new HiddenField();
-                tboxPageNbr.EnableViewState = true;
-                this.Controls.Add(tboxPageNbr);
+                pageNbrField = new HiddenField();
+                pageNbrField.EnableViewState = true;
+                this.Controls.Add(pageNbrField);
             }
             #endregion
             //insert custom webpart class?
@@ -680,17 +680,17 @@ namespace WelsaNor
                     {
                         if (trace) debugOutput += "<li>EditDisplayMode=On";
                         pageNbr = 0;
-                        if (paging) tboxPageNbr.Value = "0";
+                        if (paging) pageNbrField.Value = "0";
                     }
                     if (manager.DisplayMode == WebPartManager.DesignDisplayMode)
                     {
                         if (trace) debugOutput += "<li>DesignMode=On";
                         pageNbr = 0;
-                        if (paging) tboxPageNbr.Value = "0";
+                        if (paging) pageNbrField.Value = "0";
                     }
                 }
             }
-            catch (Exception ex) { errorLog += "Web Part Manager:" + ex.Message; debugOutput += "<li>" + ex.StackTrace; }
+            catch (Exception ex) { rollupHtml += "Web Part Manager:" + ex.Message; debugOutput += "<li>" + ex.StackTrace; }
         }
         #endregion
     }
