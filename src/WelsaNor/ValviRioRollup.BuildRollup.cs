@@ -201,8 +201,7 @@ namespace WelsaNor
                                 }
                                 try
                                 {
-                                    SPWeb thisWeb2 = SPContext.Current.Web;
-                                    SPUser thisUser = thisWeb2.CurrentUser;
+                                    SPUser thisUser = SPContext.Current.Web.CurrentUser;
                                     if (thisUser != null)
                                     {
                                         if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>CurrentUser=" + thisUser.Name + "|" + thisUser.LoginName;
@@ -298,16 +297,15 @@ namespace WelsaNor
                                 // that contain the mask (in the specified order) in the URL and Title.
                                 // These allow traversal into subsites to display announcements
                                 renderOptions.reason = 15;
-                                string thisFullPath2 = parentUrl + "/" + SPAnnouncementsList.Title;
                                 for (int i = 0; i < queryData.includes.Length; i++)
                                 {
                                     queryData.includes[i] = queryData.includes[i].Trim();
-                                    if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>checking " + thisFullPath2 + " - " + queryData.includes[i];
+                                    if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>checking " + thisFullPath + " - " + queryData.includes[i];
                                     if (queryData.includes[i].StartsWith("!") && queryData.includes[i].EndsWith("*"))
                                     {
                                         string excludeMask = queryData.includes[i].Substring(1);
                                         excludeMask = "/" + excludeMask.Replace("*", "").ToLower();
-                                        if (thisFullPath2.ToLower().StartsWith(excludeMask))
+                                        if (thisFullPath.ToLower().StartsWith(excludeMask))
                                         {
                                             if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += " ..excluding";
                                             bInclude = false;
@@ -318,7 +316,7 @@ namespace WelsaNor
                                     else if (queryData.includes[i].EndsWith("*"))
                                     {
                                         string includeMask = "/" + queryData.includes[i].Replace("*", "").ToLower();
-                                        if (thisFullPath2.ToLower().StartsWith(includeMask))
+                                        if (thisFullPath.ToLower().StartsWith(includeMask))
                                         {
                                             bInclude = true;
                                             break;
@@ -326,7 +324,7 @@ namespace WelsaNor
                                     }
                                     else if (queryData.includes[i].StartsWith("!"))
                                     {
-                                        if (thisFullPath2.ToLower() == "/" + queryData.includes[i].ToLower().Substring(1))
+                                        if (thisFullPath.ToLower() == "/" + queryData.includes[i].ToLower().Substring(1))
                                         {
                                             if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += " ..excluding";
                                             bInclude = false;
@@ -336,7 +334,7 @@ namespace WelsaNor
                                     }
                                     else
                                     {
-                                        if (thisFullPath2.ToLower() == "/" + queryData.includes[i].ToLower())
+                                        if (thisFullPath.ToLower() == "/" + queryData.includes[i].ToLower())
                                         {
                                             bInclude = true;
                                             break;
@@ -841,7 +839,7 @@ namespace WelsaNor
                                                     {
                                                         HttpRequest request = System.Web.HttpContext.Current.Request;
                                                         string scheme = request.Url.Scheme;
-                                                        string host = request.Url.Host.ToString();
+                                                        string host = request.Url.Host;
                                                         thisUser2.pictureURL = scheme + "://" + host + "/" + thisUser2.pictureURL.Substring(bLoc + 2);
                                                     }
                                                 }
@@ -925,10 +923,9 @@ namespace WelsaNor
                                                         string Attachments = row["Attachments"].ToString();
                                                         if (Attachments == "1")
                                                         {
-                                                            string ItemId = row["ID"].ToString();
                                                             try
                                                             {
-                                                                SPListItem thisItem = SPAnnouncementsList.GetItemById(int.Parse(ItemId));
+                                                                SPListItem thisItem = SPAnnouncementsList.GetItemById(int.Parse(itemId));
                                                                 foreach (string attachName in thisItem.Attachments)
                                                                 {
                                                                     if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<br>" + attachName;
@@ -940,7 +937,7 @@ namespace WelsaNor
                                                                     }
                                                                 }
                                                             }
-                                                            catch { renderOptions.Owner.debugOutput += "<li>Attachment List ID search error for ID " + ItemId; }
+                                                            catch { renderOptions.Owner.debugOutput += "<li>Attachment List ID search error for ID " + itemId; }
                                                         }
                                                         if (string.IsNullOrEmpty(thisUser2.pictureURL) && !string.IsNullOrEmpty(renderOptions.Owner._DefaultThumbnail)) thisUser2.pictureURL = renderOptions.Owner._DefaultThumbnail;
                                                     }
@@ -1052,11 +1049,10 @@ namespace WelsaNor
                                                         {
                                                             if (thisExtraData == "1")
                                                             {
-                                                                string ItemId = row["ID"].ToString();
                                                                 try
                                                                 {
                                                                     thisExtraData = "";
-                                                                    SPListItem thisItem = SPAnnouncementsList.GetItemById(int.Parse(ItemId));
+                                                                    SPListItem thisItem = SPAnnouncementsList.GetItemById(int.Parse(itemId));
                                                                     foreach (string attachName in thisItem.Attachments)
                                                                     {
                                                                         if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<br>Attachment=" + thisItem.Attachments.UrlPrefix + attachName;
@@ -1066,7 +1062,7 @@ namespace WelsaNor
                                                                             + "'><img src='/_layouts/images/attach.gif' border=0></a>";
                                                                     }
                                                                 }
-                                                                catch { renderOptions.Owner.debugOutput += "<li>Attachment List ID search error for ID " + ItemId; }
+                                                                catch { renderOptions.Owner.debugOutput += "<li>Attachment List ID search error for ID " + itemId; }
                                                             }
                                                         }
                                                         else
@@ -1162,12 +1158,11 @@ namespace WelsaNor
                                         if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<li>Attachment=" + Attachments;
                                         if (Attachments == "1")
                                         {
-                                            string ItemId = row["ID"].ToString();
                                             try
                                             {
                                                 renderOptions.reason = 41;
                                                 Attachments = "";
-                                                SPListItem thisItem = SPAnnouncementsList.GetItemById(int.Parse(ItemId));
+                                                SPListItem thisItem = SPAnnouncementsList.GetItemById(int.Parse(itemId));
                                                 foreach (string attachName in thisItem.Attachments)
                                                 {
                                                     string thisAttach = thisItem.Attachments.UrlPrefix + attachName;
@@ -1187,7 +1182,7 @@ namespace WelsaNor
                                                 if (footer0 != "") footer0 += " | ";
                                                 footer0 += Attachments;
                                             }
-                                            catch { renderOptions.Owner.debugOutput += "<li>Attachment List ID search error for ID " + ItemId; }
+                                            catch { renderOptions.Owner.debugOutput += "<li>Attachment List ID search error for ID " + itemId; }
                                         }
                                         renderOptions.reason = 42;
                                     }
