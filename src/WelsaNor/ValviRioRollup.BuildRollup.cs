@@ -1501,7 +1501,7 @@ namespace WelsaNor
                                         if (renderOptions.Owner.trace) renderOptions.Owner.debugOutput += "<br>..adding " + queryData.totalCount;
                                         queryData.rows.Add(itemHtml);
                                         DateTime sortDate = DateTime.Parse(row[queryData.sortBy].ToString());
-                                        if (queryData.totalCount < 999) queryData.rowDates[queryData.totalCount] = sortDate.ToString("yy-MM-dd-HH-mm") + "|" + queryData.totalCount;
+                                        if (queryData.totalCount < queryData.rowDates.Length) queryData.rowDates[queryData.totalCount] = sortDate.ToString("yy-MM-dd-HH-mm") + "|" + queryData.totalCount;
                                     }
                                     else
                                     {

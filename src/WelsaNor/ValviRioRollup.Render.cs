@@ -132,7 +132,7 @@ namespace WelsaNor
             queryData.userAccount = "";
             queryData.rows = new ArrayList();
             queryData.rowDates = new string[999];
-            queryData.columnWidth = 100 / 3;
+            queryData.columnWidth = 100 / renderOptions.nbrColumns;
             queryData.currentGroup = "";
             queryData.detailViewPopup = _DetailViewPopup;
             queryData.firstCategory = "";
